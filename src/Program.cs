@@ -134,14 +134,14 @@ namespace DiziPDFReader
             {
                 try
                 {
-                    string logDir = System.IO.Path.Combine(
+                    string logDir = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                         "DiziPDFReader");
-                    string logPath = System.IO.Path.Combine(logDir, "startup_error.log");
-                    if (!System.IO.Directory.Exists(logDir))
-                        System.IO.Directory.CreateDirectory(logDir);
+                    string logPath = Path.Combine(logDir, "startup_error.log");
+                    if (!Directory.Exists(logDir))
+                        Directory.CreateDirectory(logDir);
                     // Overwrites any earlier log, so only the latest startup error is kept.
-                    System.IO.File.WriteAllText(logPath, ex.ToString());
+                    File.WriteAllText(logPath, ex.ToString());
                 }
                 catch {}
 
