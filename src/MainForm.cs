@@ -456,8 +456,8 @@ namespace DiziPDFReader
                     // it back.
                     this.BeginInvoke((Action)(() =>
                     {
-                        bool isContainsFS = webView.CoreWebView2.ContainsFullScreenElement;
-                        if (isContainsFS != isFullScreen)
+                        bool containsFullScreenElement = webView.CoreWebView2.ContainsFullScreenElement;
+                        if (containsFullScreenElement != isFullScreen)
                         {
                             ToggleFullScreen();
                         }
