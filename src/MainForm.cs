@@ -202,8 +202,7 @@ namespace DiziPDFReader
                     fw.WriteBlock = callback;
                     // The flags value is passed to PDFium unchanged. Only the result's zero or
                     // non-zero state is used.
-                    int saveResult = FPDF_SaveAsCopy(doc, ref fw, 0x04);
-                    success = (saveResult != 0);
+                    success = FPDF_SaveAsCopy(doc, ref fw, 0x04) != 0;
                 }
 
                 // Overwrite is true, so an existing file at destPath is replaced.
@@ -611,10 +610,9 @@ namespace DiziPDFReader
                                 {
                                     try
                                     {
-                                        string dir = Path.GetDirectoryName(currentFilePath);
                                         // Only applied when the document's file still exists. A
                                         // bad path leaves the dialog's own default folder.
-                                        sfd.InitialDirectory = dir;
+                                        sfd.InitialDirectory = Path.GetDirectoryName(currentFilePath);
                                     }
                                     catch { }
                                 }
@@ -674,8 +672,7 @@ namespace DiziPDFReader
                                         else if (!string.IsNullOrEmpty(base64Data))
                                         {
                                             // Write pristine decoded bytes from Base64
-                                            byte[] pdfBytes = Convert.FromBase64String(base64Data);
-                                            File.WriteAllBytes(destPath, pdfBytes);
+                                            File.WriteAllBytes(destPath, Convert.FromBase64String(base64Data));
                                             saveSuccess = true;
                                         }
                                     }
